@@ -1,0 +1,7 @@
+namespace RalbeTec.Core
+{
+    public enum Product
+    {
+        Manage
+    }
+}
