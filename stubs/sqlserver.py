@@ -88,13 +88,12 @@ def rpc_parameters(data):
         position += 1 + 2 + 5
         if max_length == 0xFFFF:
             total = int.from_bytes(data[position:position + 8], 'little')
-            position, value = position + 8, b''
-            while total != 0xFFFFFFFFFFFFFFFF:
+            position, value = position + 8, None if total == 0xFFFFFFFFFFFFFFFF else b''
+            while value is not None:
                 chunk = int.from_bytes(data[position:position + 4], 'little')
                 value, position = value + data[position + 4:position + 4 + chunk], position + 4 + chunk
                 if chunk == 0:
                     break
-            value = None if total == 0xFFFFFFFFFFFFFFFF else value
         else:
             length = int.from_bytes(data[position:position + 2], 'little')
             value = None if length == 0xFFFF else data[position + 2:position + 2 + length]
