@@ -28,6 +28,12 @@ def us_varchar(text):
     return (len(ucs2(text)) // 2).to_bytes(2, 'little') + ucs2(text)
 
 
+def nvarchar(text):
+    """A row's NVARCHAR value: its length in bytes, then UCS-2."""
+    value = ucs2(text)
+    return len(value).to_bytes(2, 'little') + value
+
+
 def token(kind, body):
     return bytes([kind]) + len(body).to_bytes(2, 'little') + body
 
@@ -45,7 +51,7 @@ def result_set(description, rows):
     for column in description:
         meta += b'\0\0\0\0\x01\0\xe7' + (8000).to_bytes(2, 'little') + COLLATION + b_varchar(column[0])
     for row in rows:
-        meta += b'\xd1' + b''.join(b'\xff\xff' if v is None else len(ucs2(str(v))).to_bytes(2, 'little') + ucs2(str(v)) for v in row)
+        meta += b'\xd1' + b''.join(b'\xff\xff' if v is None else nvarchar(str(v)) for v in row)
     return meta
 
 
@@ -115,7 +121,7 @@ class Session(socketserver.StreamRequestHandler):
             db.close()
 
     def receive(self):
-        kind, data = None, b''
+        data = b''
         while True:
             header = self.rfile.read(8)
             if len(header) < 8:
