@@ -20,7 +20,7 @@ namespace RalbeTec.WebModules.EvraDex
         private static readonly ObjectCache ProcessedUsernames = MemoryCache.Default;
         private static string _httpRemoteAuthVariable = String.Empty;
         private static Dictionary<string, string> _headerMappings = new Dictionary<string, string>();
-        private CacheItemPolicy _cachePolicy;
+        private static CacheItemPolicy _cachePolicy;
         private static bool _moduleInitialized = false;
 
         public string ModuleName
@@ -297,8 +297,8 @@ namespace RalbeTec.WebModules.EvraDex
                 return;
             }
 
-            // Looking for a single  variable because we're not loading the whole collection of Server Variables into a new
-            // NameValueCollection. This might not be a great approach and we may need to revisit it. The idea here
+            // Looking for a single  variable first, so that the whole collection of Server Variables is copied into a new
+            // NameValueCollection only when a user name is found. This might not be a great approach and we may need to revisit it. The idea here
             // is to keep the code that runs in each request to a minimum, so that we have identified a value in the
             // header that will work and then pass that off to an async worker task to perform all the heavy lifting.
             var httpVariable = application.Request.ServerVariables[_httpRemoteAuthVariable];
@@ -306,7 +306,8 @@ namespace RalbeTec.WebModules.EvraDex
             // unchanged.
             if (!String.IsNullOrEmpty(httpVariable))
             {
-                ProcessRequest(application.Request.ServerVariables, application.Request.Headers, httpVariable);
+                // The task may run after the request has ended, so it gets copies made while the request is live.
+                ProcessRequest(new NameValueCollection(application.Request.ServerVariables), new NameValueCollection(application.Request.Headers), httpVariable);
             }
             else
             {

@@ -1,6 +1,7 @@
 """End-to-end tests: the README's start command runs the module in its host on a fresh
-stand-in database; requests go to nginx on 127.0.0.1:8080."""
-import datetime, os, signal, sqlite3, subprocess, tempfile, time, unittest, urllib.error, urllib.request
+stand-in database, from a copy of the project whose CacheMinutes is 1; requests go to nginx
+on 127.0.0.1:8080."""
+import datetime, os, shutil, signal, sqlite3, subprocess, tempfile, threading, time, unittest, urllib.error, urllib.request
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 
@@ -23,7 +24,12 @@ class HostTest(unittest.TestCase):
         cls.folder = tempfile.TemporaryDirectory()
         cls.database = os.path.join(cls.folder.name, 'evradex.db')
         cls.log_file = open(os.path.join(cls.folder.name, 'host.log'), 'w+')
-        cls.host = subprocess.Popen([os.path.join(ROOT, 'run.sh'), cls.database], stdout=cls.log_file,
+        root = shutil.copytree(ROOT, os.path.join(cls.folder.name, 'project'), ignore=shutil.ignore_patterns('.git', 'obj', '*.db'))
+        with open(os.path.join(root, 'src', 'Web.config')) as config:
+            text = config.read().replace('<setting ', '<setting name="CacheMinutes" serializeAs="String"><value>1</value></setting><setting ', 1)
+        with open(os.path.join(root, 'src', 'Web.config'), 'w') as config:
+            config.write(text)
+        cls.host = subprocess.Popen([os.path.join(root, 'run.sh'), cls.database], stdout=cls.log_file,
                                     stderr=subprocess.STDOUT, start_new_session=True)
         wait_for(lambda: os.path.exists(cls.database) and 'SQL Server stand-in' in cls.log())
         cls.sql("UPDATE Customization SET Value = ? WHERE CustKey = 'RemoteAuthSupport'", cls.remote_auth_support)
@@ -75,12 +81,25 @@ class ModuleTest(HostTest):
         self.assertIn('Valid User Fields from mappings: SSN, FirstName, LastName, Email', self.log())
         wait_for(lambda: 'Updated user record alice and added to cache.' in self.log())
 
-    def test_cached_user_is_not_written_again(self):
-        self.request(headers={'Remote-User': 'carol', 'barcode': '1'})
-        wait_for(lambda: 'Updated user record carol and added to cache.' in self.log())
-        self.request(headers={'Remote-User': 'carol', 'barcode': '2'})
-        wait_for(lambda: 'Found user in cache: carol.' in self.log())
-        self.assertEqual('1', self.user('carol')[0])
+    def test_cached_user_is_not_written_again_until_cache_minutes_pass(self):
+        # Requests at once are served by several application instances, each of which must cache
+        # its users for CacheMinutes only.
+        names = ['carol%d' % i for i in range(10)]
+        def request_all(barcode):
+            threads = [threading.Thread(target=self.request, args=('/evradex.dll', {'Remote-User': name, 'barcode': barcode}))
+                       for name in names]
+            for thread in threads:
+                thread.start()
+            for thread in threads:
+                thread.join()
+        request_all('1')
+        wait_for(lambda: all('Updated user record %s and added to cache.' % name in self.log() for name in names))
+        request_all('2')
+        wait_for(lambda: all('Found user in cache: %s.' % name in self.log() for name in names))
+        self.assertEqual(['1'] * 10, [self.user(name)[0] for name in names])
+        time.sleep(62)
+        request_all('3')
+        wait_for(lambda: [self.user(name)[0] for name in names] == ['3'] * 10)
 
     def test_requests_that_import_nothing(self):
         codes = [self.request('/other.txt', {'Remote-User': 'eve', 'barcode': '5'}),
