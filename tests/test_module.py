@@ -25,9 +25,10 @@ class HostTest(unittest.TestCase):
         cls.database = os.path.join(cls.folder.name, 'evradex.db')
         cls.log_file = open(os.path.join(cls.folder.name, 'host.log'), 'w+')
         root = shutil.copytree(ROOT, os.path.join(cls.folder.name, 'project'), ignore=shutil.ignore_patterns('.git', 'obj', '*.db'))
-        with open(os.path.join(root, 'src', 'Web.config')) as config:
+        config_path = os.path.join(root, 'src', 'Web.config')
+        with open(config_path) as config:
             text = config.read().replace('<setting ', '<setting name="CacheMinutes" serializeAs="String"><value>1</value></setting><setting ', 1)
-        with open(os.path.join(root, 'src', 'Web.config'), 'w') as config:
+        with open(config_path, 'w') as config:
             config.write(text)
         cls.host = subprocess.Popen([os.path.join(root, 'run.sh'), cls.database], stdout=cls.log_file,
                                     stderr=subprocess.STDOUT, start_new_session=True)
